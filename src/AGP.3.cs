@@ -274,7 +274,7 @@ namespace EW {
 					// Controls are shared by every table, so the flag is reset before each lookup.
 					// Otherwise the previous table's setting would carry over.
 					ctrl.CtrlSkipHeaderFooter = false;
-					string itemId = CtrlItemId(ctrl);
+					string itemId = ctrl.CtrlID;
 					if (Tbl.ControlList.ItemExist(itemId)) {
 						bGenUnit = Tbl.ControlList.Item(itemId).ItemGen;
 						ctrl.CtrlSkipHeaderFooter = Tbl.ControlList.Item(ctrl.CtrlID).ItemSkipHeaderFooter;
@@ -456,6 +456,8 @@ namespace EW {
 			return ret;
 		}
 		private void WriteGenLog(string fn) {
+			// Keeps the run's list of generated files
+			FileCacheList.Add(fn);
 		}
 		private void SyncLookup() {
 			if (this.SyncList.Count == 0) {

@@ -565,17 +565,17 @@ namespace EW
                         break;
                 }
 
-                if (sDbType.IndexOf("MySQL", StringComparison.InvariantCultureIgnoreCase) >= 0)
+                if (dbType.IndexOf("MySQL", StringComparison.InvariantCultureIgnoreCase) >= 0)
                 {
                     if (QuoteChr == "*")
                         QuoteChr = "`";
                 }
-                else if (sDbType.IndexOf("PostgreSql", StringComparison.InvariantCultureIgnoreCase) >= 0) {
+                else if (dbType.IndexOf("PostgreSql", StringComparison.InvariantCultureIgnoreCase) >= 0) {
                     // PostgreSQL and Oracle override both automatic quoting and backquote with a
                     // double quote, so an explicit "none" is still respected.
                     if (QuoteChr == "*" || QuoteChr == "`")
                         QuoteChr = "\"";
-                } else if (sDbType.IndexOf("Oracle", StringComparison.InvariantCultureIgnoreCase) >= 0) {
+                } else if (dbType.IndexOf("Oracle", StringComparison.InvariantCultureIgnoreCase) >= 0) {
                     if (QuoteChr == "*" || QuoteChr == "`")
                         QuoteChr = "\"";
                 } else {

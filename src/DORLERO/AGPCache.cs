@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Xml;
 
-namespace DORLERO
+namespace EW
 {
 	// Manage cache information
 	internal class AGPCache

@@ -1,0 +1,2 @@
+// Database <%= DB.DBName %>
+var tables = [<%= DB._Tables.map(function(t) { return "'" + t.TblVar + "'"; }).join(", ") %>];

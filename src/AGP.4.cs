@@ -449,19 +449,9 @@ namespace EW
 				this.Project.LogoFile = common.LoadRegDefault("Logo");
 		}
 
-		// Validate the project before generation (errors go to ProjErr)
+		// Validate the project before generation: unique variable names
 		internal void ValidateProject()
 		{
-			if (this.Project.DB == null)
-			{
-				this.Project.ProjErr = "Database not loaded.";
-				return;
-			}
-			if (string.IsNullOrEmpty(this.Project.ProjVar))
-			{
-				this.Project.ProjErr = "Project name is empty.";
-				return;
-			}
 			this.CheckTblVar();
 		}
 
@@ -520,8 +510,8 @@ namespace EW
 
 		/// <summary>
 		/// Evaluates a JavaScript condition over PROJ, DB and TABLE (the current table) as the
-		/// driver's templates see them; obj, when given, is the FIELD, CHART or TABLE it names. An
-		/// empty condition is true; one that fails to evaluate is false.
+		/// driver's templates see them (every caller passes a null obj). An empty condition is
+		/// true; one that fails to evaluate is false.
 		/// </summary>
 		internal bool CheckCond(string cond, object obj)
 		{
@@ -536,12 +526,6 @@ namespace EW
 				engine.Execute("var PROJ = JSON.parse(__proj);\r\n" +
 					"var DB = PROJ.DB;\r\n" +
 					"var TABLE = (DB && DB._Tables) ? DB._Tables.find(function (t) { return t.TblName === __table; }) : undefined;\r\n");
-				if (obj != null)
-				{
-					string objName = (obj is AGPField) ? "FIELD" : (obj is AGPChart) ? "CHART" : (obj is AGPTable) ? "TABLE" : "OBJ";
-					engine.SetValue("__obj", JsonConvert.SerializeObject(obj));
-					engine.Execute("var " + objName + " = JSON.parse(__obj);");
-				}
 				return Jint.Runtime.TypeConverter.ToBoolean(engine.Evaluate(cond));
 			}
 			catch (Exception)

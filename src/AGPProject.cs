@@ -20,8 +20,8 @@ namespace EW
 	/// order leaves it where it is. The list is kept sorted by display order, so MenuItem(i) is
 	/// the i-th item in display order. DeleteMenu(id) deletes only that item (its children keep
 	/// their parent ID); DeleteMenu(-id) deletes it and all its descendants. TABLE and URL menus
-	/// are found by MenuType (any case) and MenuSource: a TABLE menu holds its table's name in
-	/// MenuSource, a URL menu its source table.
+	/// are found by MenuType (any case) and table name: a TABLE menu's text is its table's name,
+	/// a URL menu holds its source table in MenuSource.
 	/// </summary>
 	public class AGPProject
 	{
@@ -456,8 +456,7 @@ namespace EW
 		}
 
 		/// <summary>
-		/// Check if a menu of the type ("TABLE", "URL") has the table name / source table in
-		/// MenuSource
+		/// Check if a menu of the type ("TABLE", "URL") has the table name / source table
 		/// </summary>
 		public bool MenuHasTable(string MenuType, string Name)
 		{
@@ -465,14 +464,15 @@ namespace EW
 		}
 
 		/// <summary>
-		/// Get the first menu of the type ("TABLE", "URL", any case) whose MenuSource is the
-		/// table name / source table (null if none)
+		/// Get the first menu of the type ("TABLE", "URL", any case) whose table name (a TABLE
+		/// menu's text) or source table (a URL menu's MenuSource) is Name (null if none)
 		/// </summary>
 		public AGPMenu GetMenuItemByTableName(string MenuType, string Name)
 		{
 			foreach (AGPMenu m in Menus)
 			{
-				if (string.Equals(m.MenuType, MenuType, StringComparison.OrdinalIgnoreCase) && m.MenuSource == Name)
+				string tableName = string.Equals(m.MenuType, "TABLE", StringComparison.OrdinalIgnoreCase) ? m.MenuText : m.MenuSource;
+				if (string.Equals(m.MenuType, MenuType, StringComparison.OrdinalIgnoreCase) && tableName == Name)
 					return m;
 			}
 			return null;

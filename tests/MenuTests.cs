@@ -13,20 +13,22 @@ namespace EW.Tests
 			Fixture.ResetSettings();
 			new AGP();
 			AGPMenus menus = new AGPMenus();
-			Assert.True(menus.AddMenu(10, "Orders", -1, false, "orders", "", 0, "", "", "TABLE", false, 0, true, -1));
-			Assert.True(menus.AddMenu(-1, "Customers", -1, false, "customers", "", 0, "", "", "TABLE", false, 0, true, -1));
+			Assert.True(menus.AddMenu(10, "orders", -1, false, "", "", 0, "", "", "TABLE", false, 0, true, -1));
+			Assert.True(menus.AddMenu(-1, "customers", -1, false, "", "", 0, "", "", "TABLE", false, 0, true, -1));
 			Assert.True(menus.AddMenu(20, "Report", 10, false, "orders", "report.php", 0, "", "", "URL", false, 1, true, -1));
 			Assert.Equal(3, menus.Count());
 			Assert.True(menus.MenuHasID(11));
-			Assert.Equal("Customers", menus.GetItemByID(11).MenuText);
+			Assert.Equal(10, menus.GetItemByID(20).MenuParentId);
 
-			Assert.True(menus.ChangeMenu(11, "Clients", -1, false, "customers", "", 0, "", "", "TABLE", false, 0, true, 5));
+			Assert.True(menus.ChangeMenu(11, "customers", -1, false, "", "", 0, "", "", "TABLE", false, 0, false, 5));
+			Assert.False(menus.GetItemByID(11).MenuShow);
 			menus.Sort();
-			Assert.Equal("Clients", menus.Item(menus.Count()).MenuText);
+			Assert.Equal("customers", menus.Item(menus.Count()).MenuText);
 
 			Assert.True(menus.MenuHasTable("TABLE", "customers"));
 			Assert.Equal(20, menus.GetItemByTableName("URL", "orders").MenuId);
 			Assert.False(menus.MenuHasTable("URL", "customers"));
+			Assert.False(menus.MenuHasTable("TABLE", "Report"));
 		}
 
 		[Fact]

@@ -561,31 +561,32 @@ namespace EW
 					continue;
 				if (!string.IsNullOrEmpty(this.Project.ProjErr) || AGPVars.STATUS.StatusIsCancelled())
 					return ret;
-				ctrl.CtrlSkipHeaderFooter = (item != null) && item.ItemSkipHeaderFooter;
-				AGPVars.STATUS.SendMessage("Preparing generation for file " + fc + "...\r\n", false);
-				this.WriteGenLog(destFile);
 				int linkIndex = (db is AGPLinkDatabase) ? this.Project.LinkDBs.IndexOf((AGPLinkDatabase)db) : -1;
 				if (linkIndex >= 0)
 					this.objNodeJsScript.Add("global.DB = PROJ.LinkDBs[" + linkIndex.ToString() + "];\r\n");
-				this.AddGenerateFile(destFile, common.GetFileNameWithoutExtension(this.GetTmpFileName(ctrl)), ctrl);
+				this.AddGenerateFile(destFile, common.GetFileNameWithoutExtension(this.GetTmpFileName(ctrl)), ctrl, item);
 				if (linkIndex >= 0)
 					this.objNodeJsScript.Add("global.DB = PROJ.DB;\r\n");
-				if (item != null)
-					item.ItemDest = destFile;
 				ret++;
 			}
 			return ret;
 		}
 
-		// Add a generateFile call (no table, chart or field) to the driver script
-		private void AddGenerateFile(string destFile, string generateMethod, AGPControl ctrl)
+		// Add a generateFile call (no table, chart or field) to the driver script, the header and
+		// footer skipped as the page's generation list item says
+		private void AddGenerateFile(string destFile, string generateMethod, AGPControl ctrl, AGControlItem item)
 		{
+			ctrl.CtrlSkipHeaderFooter = (item != null) && item.ItemSkipHeaderFooter;
+			AGPVars.STATUS.SendMessage("Preparing generation for file " + common.GetFileName(destFile) + "...\r\n", false);
+			this.WriteGenLog(destFile);
 			this.objNodeJsScript.Add("generateFile('" + AGPVars.JsEncode(destFile) + "', '" +
 				AGPVars.JsEncode(common.GetFileName(destFile)) + "', " +
 				generateMethod + ", '" +
 				AGPVars.JsEncode(ctrl.CtrlID) + "', null, null, null, " +
 				((ctrl.CtrlSkipHeaderFooter) ? "true" : "false") + ");\r\n");
 			this.gen_file_count++;
+			if (item != null)
+				item.ItemDest = destFile;
 		}
 
 		/// <summary>
@@ -677,13 +678,8 @@ namespace EW
 				}
 				if (!string.IsNullOrEmpty(this.Project.ProjErr) || AGPVars.STATUS.StatusIsCancelled())
 					return ret;
-				ctrl.CtrlSkipHeaderFooter = (item != null) && item.ItemSkipHeaderFooter;
-				AGPVars.STATUS.SendMessage("Preparing generation for file " + fc + "...\r\n", false);
-				this.WriteGenLog(destFile);
 				string generateMethod = (ctrlType == "system") ? "SYS." + ctrl.CtrlID : common.GetFileNameWithoutExtension(this.GetTmpFileName(ctrl));
-				this.AddGenerateFile(destFile, generateMethod, ctrl);
-				if (item != null)
-					item.ItemDest = destFile;
+				this.AddGenerateFile(destFile, generateMethod, ctrl, item);
 				ret++;
 			}
 			return ret;

@@ -30,14 +30,14 @@ namespace EW.Example
 				k.SetValue("LanguageFolder", here);
 			}
 
-			// The template zip, built from the template folder; it keeps the newest file's time,
-			// so an unchanged template is not taken for a changed one
+			// The template zip, built from the template folder and named by its newest file's time:
+			// a changed template is a new one, so the "Template changed" question is not asked in a
+			// window that nobody sees
 			string source = Path.Combine(here, "template");
-			string zip = Path.Combine(Path.GetTempPath(), "example.zip");
-			if (File.Exists(zip))
-				File.Delete(zip);
-			ZipFile.CreateFromDirectory(source, zip);
-			File.SetLastWriteTime(zip, Directory.GetFiles(source, "*", SearchOption.AllDirectories).Max(f => File.GetLastWriteTime(f)));
+			DateTime newest = Directory.GetFiles(source, "*", SearchOption.AllDirectories).Max(f => File.GetLastWriteTime(f));
+			string zip = Path.Combine(Path.GetTempPath(), "example" + newest.ToString("yyyyMMddHHmmss") + ".zip");
+			if (!File.Exists(zip))
+				ZipFile.CreateFromDirectory(source, zip);
 
 			// The project: a database with two tables, their fields and a chart
 			AGPProject project = gen.Project;

@@ -15,6 +15,7 @@ namespace EW.Tests
 			"<control id=\"list\" tagext=\"main\">" +
 			"<session type=\"include\" value=\"banner\" ifile=\"banner.txt\" action=\"add\" loc=\"header\" loctype=\"after\"/>" +
 			"<session value=\"footer\" action=\"delete\"/></control>" +
+			"<control id=\"view\"><session value=\"body\" ifile=\"view2.txt\" action=\"change\"/></control>" +
 			"</template>";
 
 		// Installs an extension (its XML and zip) in the extension folder, for the project to add
@@ -42,7 +43,7 @@ namespace EW.Tests
 			f.WriteStandardTemplate();
 			string folder = Path.Combine(f.Work, "extensions");
 			Fixture.SetSetting("ExtensionFolder", folder);
-			AGPExtension e = Install(f, folder, "myext", "ui", controls, "banner.txt", "BANNER\n", "extra.txt", "Extra page");
+			AGPExtension e = Install(f, folder, "myext", "ui", controls, "banner.txt", "BANNER\n", "extra.txt", "Extra page", "view2.txt", "Changed view of <%= TABLE.TblName %>");
 			f.Gen.Project._Extensions.Add(e);
 			return f;
 		}
@@ -63,6 +64,7 @@ namespace EW.Tests
 			Assert.Contains("All files generated.", output);
 			Assert.Equal("Extra page", f.Output("extra.txt"));
 			Assert.Equal("HEADER\r\nBANNER\r\nList of orders (orders)\r\nfield id\r\nfield amount\r\n", f.Output("orderslist.txt"));
+			Assert.Equal("Changed view of customers", f.Output("customersview.txt"));
 			Assert.Equal("View template page", f.Output("viewpage.txt"));
 			Assert.True(f.Gen.Extensions.Item("MyView").IsViewTemplate);
 			Assert.True(f.Gen.Extensions.Item("myext").Enabled);

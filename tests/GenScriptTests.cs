@@ -43,6 +43,7 @@ namespace EW.Tests
 			Assert.Equal("Index of orders,customers", f.Output("index.txt"));
 			Assert.Equal("a logo", f.Output(Path.Combine("images", "logo.txt")));
 			Assert.Contains("customers: id, name", f.Output("projectinfo.txt"));
+			Assert.Contains("\"hello\": \"Hello\"", f.Output("english.json"));
 		}
 
 		[Fact]

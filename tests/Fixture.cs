@@ -57,6 +57,12 @@ namespace EW.Tests
 			t._Charts.Add(c);
 		}
 
+		// A folder of the run's template under the personal folder: "Script" (unpacked) or "cache"
+		internal string TemplateFolder(string name)
+		{
+			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "AGP", "Templates", TemplateName, name);
+		}
+
 		internal AGPTable AddTable(string name, params string[] fields)
 		{
 			AGPTable t = new AGPTable();

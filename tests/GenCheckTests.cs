@@ -9,16 +9,6 @@ namespace EW.Tests
 	/// </summary>
 	public class GenCheckTests
 	{
-		private static string CacheFolder(Fixture f)
-		{
-			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "AGP", "Templates", f.TemplateName, "cache");
-		}
-
-		private static string ScriptFolder(Fixture f)
-		{
-			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "AGP", "Templates", f.TemplateName, "Script");
-		}
-
 		[Fact]
 		public void GenCheckUnpacksTemplateAndBuildsGenerationLists()
 		{
@@ -28,10 +18,10 @@ namespace EW.Tests
 			Assert.True(f.Gen.GenCheck() > 0, f.Gen.Project.ProjErr);
 
 			Assert.Equal("", f.Gen.Project.ProjErr);
-			Assert.True(File.Exists(Path.Combine(ScriptFolder(f), "control.xml")));
-			Assert.True(File.Exists(Path.Combine(ScriptFolder(f), "list.txt")));
-			Assert.True(File.Exists(Path.Combine(CacheFolder(f), "syscode.js")));
-			Assert.Contains("\"orders\"", File.ReadAllText(Path.Combine(CacheFolder(f), "demo.json")));
+			Assert.True(File.Exists(Path.Combine(f.TemplateFolder("Script"), "control.xml")));
+			Assert.True(File.Exists(Path.Combine(f.TemplateFolder("Script"), "list.txt")));
+			Assert.True(File.Exists(Path.Combine(f.TemplateFolder("cache"), "syscode.js")));
+			Assert.Contains("\"orders\"", File.ReadAllText(Path.Combine(f.TemplateFolder("cache"), "demo.json")));
 			AGPTable orders = f.Gen.Project.DB.TableItem("orders");
 			AGPTable customers = f.Gen.Project.DB.TableItem("customers");
 			Assert.True(orders.ControlList.ItemExist("list"));
@@ -76,7 +66,7 @@ namespace EW.Tests
 			Fixture f = new Fixture();
 			f.WriteStandardTemplate();
 			Assert.True(f.Gen.GenCheck() > 0, f.Gen.Project.ProjErr);
-			string list = Path.Combine(ScriptFolder(f), "list.txt");
+			string list = Path.Combine(f.TemplateFolder("Script"), "list.txt");
 			Assert.DoesNotContain("changed", File.ReadAllText(list));
 
 			// The zip changes: Keep leaves the unpacked folder as it was

@@ -71,8 +71,7 @@ namespace EW.Tests
 		{
 			Fixture f = StandardFixture();
 			f.Generate();
-			string cache = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "AGP", "Templates", f.TemplateName, "cache"), "demo.js")[0]);
-			string[] modules = Directory.GetFiles(cache, "ctrl_*.js");
+			string[] modules = Directory.GetFiles(f.TemplateFolder("cache"), "ctrl_*.js");
 			Assert.NotEmpty(modules);
 			DateTime[] before = modules.Select(File.GetLastWriteTimeUtc).ToArray();
 			Thread.Sleep(1100);

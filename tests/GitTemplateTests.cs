@@ -37,8 +37,7 @@ namespace EW.Tests
 				Assert.StartsWith("HEADER", f.Output("orderslist.txt"));
 
 				// One template file changes and is committed; an unchanged one is marked in the copy
-				string script = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "AGP", "Templates", f.TemplateName, "Script");
-				File.AppendAllText(Path.Combine(script, "view.txt"), " kept");
+				File.AppendAllText(Path.Combine(f.TemplateFolder("Script"), "view.txt"), " kept");
 				File.WriteAllText(Path.Combine(source, "header.txt"), "NEW HEADER\n");
 				Git(git, "-c user.name=t -c user.email=t@t commit -q -a -m second");
 

@@ -531,7 +531,7 @@ namespace EW
         // Escape RegEx pattern
         private string EscapeRegEx(string sPattern)
         {
-            return sPattern.Replace("\\", "\\\\");
+            return Regex.Escape(sPattern);
         }
 
         // Setup view templates
@@ -818,7 +818,7 @@ namespace EW
                                         // Cht is replaced here, so GenChartScript gets the source
                                         // chart and not the dashboard placeholder.
                                         Cht = CtTbl.ChartItem(Cht.ChartSourceChart);
-                                        CtTbl.SetChartItem(Cht.ChartSourceChart);
+                                        CtTbl.SetChartItem(Cht.ChartName);
                                         bChart = true;
                                     }
                                 }

@@ -98,7 +98,6 @@ namespace EW {
 						int cntFields = 0;
 						foreach (XmlNode nd2 in xl2) {
 							string sField = common.GetNodeAtt(nd2, "id");
-							cntFields++;
 
 							// field phrases //
 							var xl3 = nd2.SelectNodes("phrase");
@@ -134,7 +133,7 @@ namespace EW {
 							}
 							// A field with none of the recognised phrases is omitted entirely.
 							if (!String.IsNullOrEmpty(sFieldPhrases))
-								objStream.Add("\"" + AGPVars.JsEncode2(sField) + "\": {" + sFieldPhrases + "}" + ((cntFields < xl2.Count) ? ", " : String.Empty));
+								objStream.Add(((cntFields++ > 0) ? ", " : String.Empty) + "\"" + AGPVars.JsEncode2(sField) + "\": {" + sFieldPhrases + "}");
 						}
 
 						// table - eof field //
@@ -546,7 +545,7 @@ namespace EW {
 							if (forceUnzip) {
 								if (File.Exists(TemplateFile)) {
 									string templateFldrForDelete = TemplateFolder.Replace("/", "\\");
-									if (templateFldrForDelete.Substring(templateFldrForDelete.Length) == "\\")
+									if (templateFldrForDelete.EndsWith("\\"))
 										templateFldrForDelete = templateFldrForDelete.Substring(0, templateFldrForDelete.Length - 1);
 									// The old folder is removed first so files absent from the new
 									// archive do not survive.
@@ -650,7 +649,7 @@ namespace EW {
 							// includes files and its name ends in ".php", in any letter case.
 							if (ctrl.CtrlID == "custom") {
 								tbl.ControlList.Item(ctrl.CtrlID).ItemHasHeaderFooter = tbl.IncludeFiles &&
-									tbl.TblName.Substring(tbl.TblName.Length - 4).ToLowerInvariant() == ".php";
+									tbl.TblName.ToLowerInvariant().EndsWith(".php");
 							} else {
 								tbl.ControlList.Item(ctrl.CtrlID).ItemHasHeaderFooter = ctrl.CtrlHasHeaderFooter;
 							}

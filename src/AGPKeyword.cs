@@ -55,9 +55,10 @@ namespace EW
         /// </summary>
         public bool Load(string file)
         {
+            XmlTextReader oXMLReader = null;
             try
             {
-                XmlTextReader oXMLReader = new XmlTextReader(file);
+                oXMLReader = new XmlTextReader(file);
                 // A null resolver keeps the reader from fetching external DTDs or entities.
                 oXMLReader.XmlResolver = null;
                 oXMLReader.WhitespaceHandling = WhitespaceHandling.None;
@@ -84,6 +85,10 @@ namespace EW
                 if (AGPVars.PROJ != null) AGPVars.PROJ.ProjErr = "Load keyword file " + common.GetFileName(file) + " failed.";
                 return false;
             }
+            finally
+            {
+                if (oXMLReader != null) oXMLReader.Close();
+            }
         }
 
         private void LoadKeyword(XmlTextReader xtr)
@@ -92,9 +97,9 @@ namespace EW
             if (xtr.HasAttributes)
             {
                 // Only elements that carry attributes are added. A keyword element with no "value"
-                // attribute is still added, with no word set.
+                // attribute is still added, with an empty word.
                 AGKeyword keyword;
-                keyword = new AGKeyword();
+                keyword = AGKeyword.CreateInstance();
                 xtr.MoveToFirstAttribute();
                 // The struct is passed by ref so that the attribute values land in this local copy
                 // before it is added.

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Microsoft.Win32;
 using System.Xml.Serialization;
@@ -85,12 +86,12 @@ namespace EW
         [XmlAttribute("TrendStartValue")]
         public string TrendStartValue_Serialized
         {
-            get { return TrendStartValue.ToString(); }
+            get { return TrendStartValue.ToString(CultureInfo.InvariantCulture); }
             set
             {
                 // A missing or empty attribute becomes 0. Non-numeric text throws a
                 // FormatException.
-                TrendStartValue = Convert.ToDouble(string.IsNullOrEmpty(value) ? "0" : value);
+                TrendStartValue = Convert.ToDouble(string.IsNullOrEmpty(value) ? "0" : value, CultureInfo.InvariantCulture);
             }
         }
 
@@ -114,12 +115,12 @@ namespace EW
         [XmlAttribute("TrendEndValue")]
         public string TrendEndValue_Serialized
         {
-            // Same culture-dependent round trip as TrendStartValue_Serialized.
-            get { return TrendEndValue.ToString(); }
+            // Same culture-invariant round trip as TrendStartValue_Serialized.
+            get { return TrendEndValue.ToString(CultureInfo.InvariantCulture); }
             set
             {
                 // Empty becomes 0, as for the start value.
-                TrendEndValue = Convert.ToDouble(string.IsNullOrEmpty(value) ? "0" : value);
+                TrendEndValue = Convert.ToDouble(string.IsNullOrEmpty(value) ? "0" : value, CultureInfo.InvariantCulture);
             }
         }
 
@@ -484,6 +485,7 @@ namespace EW
                         }
                     }
                 }
+                rk.Close();
             }
         }
     }

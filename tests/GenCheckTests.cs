@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -32,6 +33,23 @@ namespace EW.Tests
 			Assert.Equal("customerslist.txt", customers.ControlList.Item("list").ItemFn);
 			Assert.True(customers.ChartItem("sales").ControlList.ItemExist("chart"));
 			Assert.True(f.Gen.Project.ControlList.ItemExist("index"));
+		}
+
+		[Fact]
+		public void CustomPageHasHeaderAndFooterOnlyForIncludedPhpTables()
+		{
+			Fixture f = new Fixture();
+			f.WriteTemplate("<control id=\"custom\" type=\"table\" ofile=\"page\" oext=\"txt\"><session type=\"include\" value=\"body\" ifile=\"page.txt\"/></control>",
+				"1.0.0", new Dictionary<string, string> { { "page.txt", "Page" } });
+			AGPTable shortName = f.AddTable("cat", "id");
+			shortName.IncludeFiles = true;
+			AGPTable php = f.AddTable("home.PHP", "id");
+			php.IncludeFiles = true;
+
+			Assert.True(f.Gen.GenCheck() > 0, f.Gen.Project.ProjErr);
+
+			Assert.False(shortName.ControlList.Item("custom").ItemHasHeaderFooter);
+			Assert.True(php.ControlList.Item("custom").ItemHasHeaderFooter);
 		}
 
 		[Fact]

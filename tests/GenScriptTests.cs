@@ -23,6 +23,10 @@ namespace EW.Tests
 		public void GeneratedDriverWritesEveryPage()
 		{
 			Fixture f = StandardFixture();
+			// The last field of a table has no phrase the language file keeps
+			File.WriteAllText(Path.Combine(f.LanguageFolder, "english.xml"),
+				"<ew-language id=\"en\" locale=\"en-US\"><global><phrase id=\"hello\" value=\"Hello\"/></global>" +
+				"<project><table id=\"orders\"><field id=\"id\"><phrase id=\"FldCaption\" value=\"Id\"/></field><field id=\"amount\"/></table></project></ew-language>");
 			Assert.True(f.Gen.GenCheck() > 0, f.Gen.Project.ProjErr);
 			string script = f.Gen.GenScript();
 			Assert.Equal("", f.Gen.Project.ProjErr);
@@ -43,7 +47,31 @@ namespace EW.Tests
 			Assert.Equal("Index of orders,customers", f.Output("index.txt"));
 			Assert.Equal("a logo", f.Output(Path.Combine("images", "logo.txt")));
 			Assert.Contains("customers: id, name", f.Output("projectinfo.txt"));
-			Assert.Contains("\"hello\": \"Hello\"", f.Output("english.json"));
+			string language = f.Output("english.json");
+			Assert.Contains("\"hello\": \"Hello\"", language);
+			Assert.Contains("\"fields\": {\"id\": {\"caption\": \"Id\"}}", language);
+		}
+
+		[Fact]
+		public void DashboardChartMakesItsSourceChartCurrent()
+		{
+			Fixture f = StandardFixture();
+			AGPTable customers = f.Gen.Project.DB.TableItem("customers");
+			AGPChart visits = new AGPChart();
+			visits.ChartName = "visits";
+			customers._Charts.Add(visits);
+			AGPTable dashboard = f.AddTable("dashboard", "id");
+			dashboard.TblReportType = "dashboard";
+			AGPChart link = new AGPChart();
+			link.ChartName = "link";
+			link.ChartSourceTable = "customers";
+			link.ChartSourceChart = "sales";
+			dashboard._Charts.Add(link);
+
+			f.Generate();
+
+			Assert.Equal("Chart sales of customers", f.Output("customers_saleschart.txt"));
+			Assert.Equal("sales", customers.CurrentChartItem.ChartName);
 		}
 
 		[Fact]

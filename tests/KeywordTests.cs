@@ -13,7 +13,7 @@ namespace EW.Tests
 		{
 			Fixture f = new Fixture();
 			string keywords = Path.Combine(f.Work, "keywords.xml");
-			File.WriteAllText(keywords, "<keywords><keyword value=\"class\"/></keywords>");
+			File.WriteAllText(keywords, "<keywords><keyword lang=\"js\"/><keyword value=\"class\"/></keywords>");
 			Assert.True(f.Gen.Project.Keyword.Load(keywords));
 			f.WriteStandardTemplate();
 

@@ -1,3 +1,7 @@
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using System.Xml.Serialization;
 using Microsoft.Win32;
 using Xunit;
 
@@ -50,6 +54,31 @@ namespace EW.Tests
 			Assert.False(trendlines.Add("goal"));
 			Assert.False(trendlines.Delete("none"));
 			Assert.False(trendlines.Change("none", "other"));
+		}
+
+		[Fact]
+		public void TrendlineValuesLoadUnderAnotherCulture()
+		{
+			new Fixture();
+			CultureInfo saved = Thread.CurrentThread.CurrentCulture;
+			XmlSerializer serializer = new XmlSerializer(typeof(AGPTrendline));
+			AGPTrendline trendline = new AGPTrendline();
+			trendline.TrendStartValue = 1.5;
+			trendline.TrendEndValue = 2.25;
+			StringWriter xml = new StringWriter();
+			try
+			{
+				Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+				serializer.Serialize(xml, trendline);
+				Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+				AGPTrendline loaded = (AGPTrendline)serializer.Deserialize(new StringReader(xml.ToString()));
+				Assert.Equal(1.5, loaded.TrendStartValue);
+				Assert.Equal(2.25, loaded.TrendEndValue);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = saved;
+			}
 		}
 	}
 }

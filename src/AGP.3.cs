@@ -132,8 +132,11 @@ namespace EW {
 								}
 							}
 							// A field with none of the recognised phrases is omitted entirely.
-							if (!String.IsNullOrEmpty(sFieldPhrases))
-								objStream.Add(((cntFields++ > 0) ? ", " : String.Empty) + "\"" + AGPVars.JsEncode2(sField) + "\": {" + sFieldPhrases + "}");
+							if (!String.IsNullOrEmpty(sFieldPhrases)) {
+								if (cntFields > 0) objStream.Add(", ");
+								cntFields++;
+								objStream.Add("\"" + AGPVars.JsEncode2(sField) + "\": {" + sFieldPhrases + "}");
+							}
 						}
 
 						// table - eof field //

@@ -283,16 +283,13 @@ namespace EW {
 					}
 				}
 				if (bGenUnit) {
-					string sCtrlExt = ctrl.CtrlOFile;
 					string sCtrlExtPath = ctrl.CtrlOFolderID;
 					string sCtrlExtPath2 = ctrl.CtrlOFolder;
-					string sCtrlExtPath3 = String.Empty;
 					// A custom page with no tag extension is written into the table's own output
 					// folder, given as "~/" plus that folder, instead of the control's folder.
 					if (ctrl.CtrlID == "custom" && String.IsNullOrEmpty(ctrl.CtrlTagExt)) {
-						sCtrlExtPath3 = Tbl.OutputFolder;
 						sCtrlExtPath = "";
-						sCtrlExtPath2 = "~/" + sCtrlExtPath3;
+						sCtrlExtPath2 = "~/" + Tbl.OutputFolder;
 					}
 					if (testrun) {
 						string fc = GetFileNameByCtrl(ctrl, Tbl.TblVar, "");
@@ -300,8 +297,6 @@ namespace EW {
 						string destFile = OutDSN(folder, fc, testrun);
 						if (OutputFile(destFile, true, true, testrun)) ret++;
 					} else {
-						string tId = ctrl.CtrlID;
-						string suExt = ""; if (!String.IsNullOrEmpty(ctrl.CtrlTagExt)) suExt = "_" + ctrl.CtrlTagExt;
 						string fc = GetFileNameByCtrl(ctrl, Tbl.TblVar, "");
 						string tmpFileExt = GetTmpFileName(ctrl);
 						if (!String.IsNullOrEmpty(Project.ProjErr)) return ret;
@@ -359,15 +354,12 @@ namespace EW {
 							if (!bGen) {
 								// not gen //
 							} else {
-								string sCtrlExt = ctrl.CtrlOFile;
 								if (testrun) {
 									string fc = GetFileNameByCtrl(ctrl, varName, Cht.ChartVar);
 									string folder = GetFolder(ctrl.CtrlOFolderID, ctrl.CtrlOFolder);
 									string destFile = OutDSN(folder, fc, testrun);
 									if (OutputFile(destFile, true, true, testrun)) ret++;
 								} else {
-									string tId = ctrl.CtrlID;
-									string suExt = ""; if (!String.IsNullOrEmpty(ctrl.CtrlTagExt)) suExt = "_" + ctrl.CtrlTagExt;
 									string fc = GetFileNameByCtrl(ctrl, varName, Cht.ChartVar);
 									AGPVars.STATUS.SendMessage("Preparing generation for file " + fc + "...\r\n", false);
 
@@ -424,16 +416,12 @@ namespace EW {
 						if (!bCondGen) {
 							// not cond gen //
 						} else {
-							string sCtrlExt = ctrl.CtrlOFile;
 							if (testrun) {
 								string fc = GetFileNameByCtrl(ctrl, varName, Fld.FldParm);
 								string folder = GetFolder(ctrl.CtrlOFolderID, ctrl.CtrlOFolder);
 								string destFile = OutDSN(folder, fc, testrun);
 								if (OutputFile(destFile, true, true, testrun)) ret++;
 							} else {
-								string tId = ctrl.CtrlID;
-								string suExt = ""; if (!String.IsNullOrEmpty(ctrl.CtrlTagExt)) suExt = "_" + ctrl.CtrlTagExt;
-
 								string fc = GetFileNameByCtrl(ctrl, varName, Fld.FldParm);
 								AGPVars.STATUS.SendMessage("Preparing generation for file " + fc + "...\r\n", false);
 
@@ -685,7 +673,6 @@ namespace EW {
 					}
 				} else {
 					if (!CheckCond(ctrl.CtrlCond, null)) continue;
-					string ictrlID = ctrl.CtrlID;
 					string scode = GetFileNameByCtrl(ctrl, "", "");
 					// A wildcard output name is shown as the input folder, or as the control id
 					// when there is none.

@@ -201,8 +201,8 @@ namespace EW {
 			string localeFile = locale + ".json";
 			string fn = common.ProperFolderName(sDefaultLocaleFolder) + localeFile;
 			if (!File.Exists(fn)) return false;
-			string locaFolder = GetFolderByID("_locale");
-			string destFile = OutDSN(locaFolder, localeFile, testrun);
+			string localeFolder = GetFolderByID("_locale");
+			string destFile = OutDSN(localeFolder, localeFile, testrun);
 			string itemId = "@@locale_" + locale;
 			string itemMsg = "Copy locale file";
 			string itemMsg2 = "Copying locale file " + localeFile + "...";
@@ -283,36 +283,36 @@ namespace EW {
 					}
 				}
 				if (bGenUnit) {
-					string sCtrlExtPath = ctrl.CtrlOFolderID;
-					string sCtrlExtPath2 = ctrl.CtrlOFolder;
+					string sOFolderID = ctrl.CtrlOFolderID;
+					string sOFolder = ctrl.CtrlOFolder;
 					// A custom page with no tag extension is written into the table's own output
 					// folder, given as "~/" plus that folder, instead of the control's folder.
 					if (ctrl.CtrlID == "custom" && String.IsNullOrEmpty(ctrl.CtrlTagExt)) {
-						sCtrlExtPath = "";
-						sCtrlExtPath2 = "~/" + Tbl.OutputFolder;
+						sOFolderID = "";
+						sOFolder = "~/" + Tbl.OutputFolder;
 					}
 					if (testrun) {
 						string fc = GetFileNameByCtrl(ctrl, Tbl.TblVar, "");
-						string folder = GetFolder(sCtrlExtPath, sCtrlExtPath2);
+						string folder = GetFolder(sOFolderID, sOFolder);
 						string destFile = OutDSN(folder, fc, testrun);
 						if (OutputFile(destFile, true, true, testrun)) ret++;
 					} else {
 						string fc = GetFileNameByCtrl(ctrl, Tbl.TblVar, "");
-						string tmpFileExt = GetTmpFileName(ctrl);
+						string tmpFileName = GetTmpFileName(ctrl);
 						if (!String.IsNullOrEmpty(Project.ProjErr)) return ret;
 						if (AGPVars.STATUS.StatusIsCancelled()) return ret;
 						AGPVars.STATUS.SendMessage("Preparing generation for file " + fc + "...\r\n", false);
-						string folder = GetFolder(sCtrlExtPath, sCtrlExtPath2);
+						string folder = GetFolder(sOFolderID, sOFolder);
 						string destFile = OutDSN(folder, fc, testrun);
 						WriteGenLog(destFile);
-						string generateMethod = common.GetFileNameWithoutExtension(tmpFileExt);
-						string slookupName = common.GetFileName(destFile);
+						string generateMethod = common.GetFileNameWithoutExtension(tmpFileName);
+						string destFileName = common.GetFileName(destFile);
 						// generateMethod is emitted unquoted, so the template file's base name
 						// must be a valid script identifier, while the other arguments are quoted
 						// and escaped. The trailing arguments are chart name, field name and
 						// skip-header/footer.
 						objNodeJsScript.Add("generateFile('" + AGPVars.JsEncode(destFile) + "', '" + 
-							AGPVars.JsEncode(slookupName) + "', " + 
+							AGPVars.JsEncode(destFileName) + "', " + 
 							generateMethod + ", '" +
 							AGPVars.JsEncode(ctrl.CtrlID) + "', '" + AGPVars.JsEncode(Tbl.TblName) + "', null, null, " +
 							((ctrl.CtrlSkipHeaderFooter) ? "true" : "false") + ");\r\n");
@@ -363,15 +363,15 @@ namespace EW {
 									string fc = GetFileNameByCtrl(ctrl, varName, Cht.ChartVar);
 									AGPVars.STATUS.SendMessage("Preparing generation for file " + fc + "...\r\n", false);
 
-									string tmpFileExt = GetTmpFileName(ctrl);
+									string tmpFileName = GetTmpFileName(ctrl);
 
 									string folder = GetFolder(ctrl.CtrlOFolderID, ctrl.CtrlOFolder);
 									string destFile = OutDSN(folder, fc, testrun);
 									WriteGenLog(destFile);
-									string generateMethod = common.GetFileNameWithoutExtension(tmpFileExt);
-									string slookupName = common.GetFileName(destFile);
+									string generateMethod = common.GetFileNameWithoutExtension(tmpFileName);
+									string destFileName = common.GetFileName(destFile);
 									objNodeJsScript.Add("generateFile('" + AGPVars.JsEncode(destFile) + "', '" + 
-										AGPVars.JsEncode(slookupName) + "', " + 
+										AGPVars.JsEncode(destFileName) + "', " + 
 										generateMethod + ", '" +
 										AGPVars.JsEncode(ctrl.CtrlID) + "', '" + AGPVars.JsEncode(tblname) + "', '" +
 										AGPVars.JsEncode(Cht.ChartName) + "', null, " +
@@ -425,15 +425,15 @@ namespace EW {
 								string fc = GetFileNameByCtrl(ctrl, varName, Fld.FldParm);
 								AGPVars.STATUS.SendMessage("Preparing generation for file " + fc + "...\r\n", false);
 
-								string tmpFileExt = GetTmpFileName(ctrl);
+								string tmpFileName = GetTmpFileName(ctrl);
 
 								string folder = GetFolder(ctrl.CtrlOFolderID, ctrl.CtrlOFolder);
 								string destFile = OutDSN(folder, fc, testrun);
 								WriteGenLog(destFile);
-								string generateMethod = common.GetFileNameWithoutExtension(tmpFileExt);
-								string slookupName = common.GetFileName(destFile);
+								string generateMethod = common.GetFileNameWithoutExtension(tmpFileName);
+								string destFileName = common.GetFileName(destFile);
 								objNodeJsScript.Add("generateFile('" + AGPVars.JsEncode(destFile) + "', '" + 
-									AGPVars.JsEncode(slookupName) + "', " + 
+									AGPVars.JsEncode(destFileName) + "', " + 
 									generateMethod + ", '" +
 									AGPVars.JsEncode(ctrl.CtrlID) + "', '" + AGPVars.JsEncode(tblname) + "', null, '" +
 									AGPVars.JsEncode(Fld.FldName) + "');\r\n");
@@ -673,18 +673,18 @@ namespace EW {
 					}
 				} else {
 					if (!CheckCond(ctrl.CtrlCond, null)) continue;
-					string scode = GetFileNameByCtrl(ctrl, "", "");
+					string sFileName = GetFileNameByCtrl(ctrl, "", "");
 					// A wildcard output name is shown as the input folder, or as the control id
 					// when there is none.
-					if (scode == "*" || scode == "*.*") {
+					if (sFileName == "*" || sFileName == "*.*") {
 						if (!string.IsNullOrEmpty(ctrl.CtrlIFolder))
-							scode = ctrl.CtrlIFolder;
+							sFileName = ctrl.CtrlIFolder;
 						else
-							scode = ctrl.CtrlID;
+							sFileName = ctrl.CtrlID;
 					}
 					// Controls whose file name is empty are left out of the list.
-					if (!String.IsNullOrEmpty(scode)) {
-						Project.ControlList.Add(ctrl.CtrlID, scode, true, sItemRemark);
+					if (!String.IsNullOrEmpty(sFileName)) {
+						Project.ControlList.Add(ctrl.CtrlID, sFileName, true, sItemRemark);
 						Project.ControlList.Item(ctrl.CtrlID).ItemHasHeaderFooter = ctrl.CtrlHasHeaderFooter;
 					}
 				}
@@ -702,37 +702,37 @@ namespace EW {
 			return itemId;
 		}
 		private void MergeControlList() {
-			string sOtherGenList = Project.OtherGenList;
-			if (!String.IsNullOrEmpty(sOtherGenList)) {
-				sOtherGenList = sOtherGenList.Trim();
-				var arOtherGenList = sOtherGenList.Split(',');
+			string sGenList = Project.OtherGenList;
+			if (!String.IsNullOrEmpty(sGenList)) {
+				sGenList = sGenList.Trim();
+				var arGenList = sGenList.Split(',');
 				for (int iCnt = 1; iCnt <= Project.ControlList.Count(); iCnt++) {
 					AGControlItem item = Project.ControlList.Item(iCnt); // reference //
-					MergeControlItem(ref item, arOtherGenList); // update (item becomes like a reference).
+					MergeControlItem(ref item, arGenList); // update (item becomes like a reference).
 				}
 			}
 			for (int iTable = 1; iTable <= Project.DB.TableCount; iTable++) {
 				AGPTable Tbl = Project.DB.TableSeq(iTable);
-				sOtherGenList = Tbl.TblGenList;
-				if (!String.IsNullOrEmpty(sOtherGenList)) {
-					sOtherGenList = sOtherGenList.Trim();
-					var arOtherGenList = sOtherGenList.Split(',');
+				sGenList = Tbl.TblGenList;
+				if (!String.IsNullOrEmpty(sGenList)) {
+					sGenList = sGenList.Trim();
+					var arGenList = sGenList.Split(',');
 					for (int iCnt = 1; iCnt <= Tbl.ControlList.Count(); iCnt++) {
 						AGControlItem item = Tbl.ControlList.Item(iCnt); // reference //
-						MergeControlItem(ref item, arOtherGenList); // update (item becomes like a reference).
+						MergeControlItem(ref item, arGenList); // update (item becomes like a reference).
 
 					}
 				}
 
 				for (int iChart = 1; iChart <= Tbl.ChartCount; iChart++) {
 					AGPChart Cht = Tbl.ChartSeq(iChart);
-					sOtherGenList = Cht.ChartGenList;
-					if (!String.IsNullOrEmpty(sOtherGenList)) {
-						sOtherGenList = sOtherGenList.Trim();
-						var arOtherGenList = sOtherGenList.Split(',');
+					sGenList = Cht.ChartGenList;
+					if (!String.IsNullOrEmpty(sGenList)) {
+						sGenList = sGenList.Trim();
+						var arGenList = sGenList.Split(',');
 						for (int iCnt = 1; iCnt <= Cht.ControlList.Count(); iCnt++) {
 							AGControlItem item = Cht.ControlList.Item(iCnt); // reference //
-							MergeControlItem(ref item, arOtherGenList); // update (item becomes like a reference).
+							MergeControlItem(ref item, arGenList); // update (item becomes like a reference).
 						}
 					}
 				}
@@ -744,48 +744,48 @@ namespace EW {
 		/// a list could read "list=3,view=1".
 		/// </summary>
 		private void SaveControlList() {
-			string sItemRemark = string.Empty;
+			string sGenList = string.Empty;
 			for (int iCnt = 1; iCnt <= Project.ControlList.Count(); iCnt++) {
 				AGControlItem item = Project.ControlList.Item(iCnt); // reference //
-				if (sItemRemark != string.Empty) sItemRemark += ",";
-				sItemRemark += item.ItemId + "=";
+				if (sGenList != string.Empty) sGenList += ",";
+				sGenList += item.ItemId + "=";
 				int iFlag = 0;
 				if (item.ItemGen) iFlag |= 1;
 				if (item.ItemSkipHeaderFooter) iFlag |= 2;
-				sItemRemark += iFlag.ToString();
+				sGenList += iFlag.ToString();
 			}
-			if (Project.OtherGenList != sItemRemark) Project.OtherGenList = sItemRemark;
+			if (Project.OtherGenList != sGenList) Project.OtherGenList = sGenList;
 			for (int iTable = 1; iTable <= Project.DB.TableCount; iTable++) {
 				AGPTable Tbl = Project.DB.TableSeq(iTable);
 				// Same condition BuildGenerateList uses to include a table, so only tables that
 				// received a list get their saved string replaced.
 				if (Tbl.TblGen || !string.IsNullOrEmpty(Tbl.TblSysGenUnits)) {
-					sItemRemark = string.Empty;
+					sGenList = string.Empty;
 					for (int iCnt = 1; iCnt <= Tbl.ControlList.Count(); iCnt++) {
 						AGControlItem item = Tbl.ControlList.Item(iCnt); // reference //
-						if (sItemRemark != string.Empty) sItemRemark += ",";
-						sItemRemark += item.ItemId + "=";
+						if (sGenList != string.Empty) sGenList += ",";
+						sGenList += item.ItemId + "=";
 						int iFlag = 0;
 						if (item.ItemGen) iFlag |= 1;
 						if (item.ItemSkipHeaderFooter) iFlag |= 2;
-						sItemRemark += iFlag.ToString();
+						sGenList += iFlag.ToString();
 					}
-					if (Tbl.TblGenList != sItemRemark) Tbl.TblGenList = sItemRemark;
+					if (Tbl.TblGenList != sGenList) Tbl.TblGenList = sGenList;
 				}
 				for (int iChart = 1; iChart <= Tbl.ChartCount; iChart++) {
 					AGPChart Cht = Tbl.ChartSeq(iChart);
 					if (Cht.ShowChart) {
-						sItemRemark = string.Empty;
+						sGenList = string.Empty;
 						for (int iCnt = 1; iCnt <= Cht.ControlList.Count(); iCnt++) {
 							AGControlItem item = Cht.ControlList.Item(iCnt); // reference //
-							if (sItemRemark != string.Empty) sItemRemark += ",";
-							sItemRemark += item.ItemId + "=";
+							if (sGenList != string.Empty) sGenList += ",";
+							sGenList += item.ItemId + "=";
 							int iFlag = 0;
 							if (item.ItemGen) iFlag |= 1;
 							if (item.ItemSkipHeaderFooter) iFlag |= 2;
-							sItemRemark += iFlag.ToString();
+							sGenList += iFlag.ToString();
 						}
-						if (Cht.ChartGenList != sItemRemark) Cht.ChartGenList = sItemRemark;
+						if (Cht.ChartGenList != sGenList) Cht.ChartGenList = sGenList;
 					}
 				}
 			}

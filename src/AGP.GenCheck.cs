@@ -97,10 +97,10 @@ namespace EW
                 AGPVars.p_bKeep = (nRes == 0);
                 if (nRes == 1) // File changed
                 {
-                    var x = AGPVars.STATUS.ShowStatus3("Template changed",
+                    var iBtnPressed = AGPVars.STATUS.ShowStatus3("Template changed",
                         "Do you want to keep the existing files in the template folder or overwrite from the zip file?",
                         "Keep,Overwrite");
-                    AGPVars.p_bKeep = (x == 0);
+                    AGPVars.p_bKeep = (iBtnPressed == 0);
                     AGPVars.p_UserKeep = AGPVars.p_bKeep;
                 }
 
@@ -142,21 +142,21 @@ namespace EW
             }
 
             // Prepare for generating extensions
-            var objDict = new System.Collections.Generic.Dictionary<string, string>();
+            var objExtensionTypes = new Dictionary<string, string>();
             // View-template extensions have to be enabled before the extension loops below run, or
             // their folders would not be resolved and merged.
             SetupViewTemplates();  // View Templates
 
             // Process FusionCharts extension
-            foreach (AGPExtension e1 in Project._Extensions)
+            foreach (AGPExtension ext in Project._Extensions)
             {
-                if (e1.Name.ToLowerInvariant() == "fusioncharts")
+                if (ext.Name.ToLowerInvariant() == "fusioncharts")
                 {
                     // FusionCharts is always forced on, whatever the project setting is.
-                    if (!e1.Enabled) // Changed to enabled
-                        e1.Enabled = true;
-                    e1.Folder = GetExtensionFolder(AGPVars.ProductName, AGPVars.ProductVersion, e1.XmlFile, false);
-                    string sSourceExtFile = common.ProperFolderName(e1.Folder) + e1.XmlFile;
+                    if (!ext.Enabled) // Changed to enabled
+                        ext.Enabled = true;
+                    ext.Folder = GetExtensionFolder(AGPVars.ProductName, AGPVars.ProductVersion, ext.XmlFile, false);
+                    string sSourceExtFile = common.ProperFolderName(ext.Folder) + ext.XmlFile;
                     try
                     {
                         var objXml = new System.Xml.XmlDocument();
@@ -167,11 +167,11 @@ namespace EW
                         // When the chart template file named in the extension XML differs from the
                         // stored one, cached output may be stale, so the generation cache is
                         // cleared.
-                        if (sFile != e1.Template) // Data changed
+                        if (sFile != ext.Template) // Data changed
                         {
                             DelFiles(Project.GenCache.CacheFolder, Project.GenCacheExt, new List<string>());
                             Project.GenCache.DeleteCacheGroup(Project.GenCacheExt);
-                            e1.Template = sFile;
+                            ext.Template = sFile;
                         }
                     }
                     catch
@@ -240,14 +240,14 @@ namespace EW
                             // Only one enabled extension per type is allowed. The first one in
                             // sequence order keeps its type and any later one with the same type
                             // is disabled and skipped.
-                            if (objDict.ContainsKey(sExtType))
+                            if (objExtensionTypes.ContainsKey(sExtType))
                             {
                                 ext.Enabled = false;
                                 bOK = false;
                             }
                             else
                             {
-                                objDict.Add(sExtType, ext.Name);
+                                objExtensionTypes.Add(sExtType, ext.Name);
                             }
                         }
                         catch (Exception)
@@ -312,8 +312,8 @@ namespace EW
                 AGPVars.LanguageFolder = common.LoadRegDefault("LanguageFolder");
                 foreach (string sFile in arrFile)
                 {
-                    string sFile1 = AGPVars.doublequote(sFile, 0); // remove double quote
-                    if (!Project.Language.Load(AGPVars.LanguageFolder + @"\" + sFile1))
+                    string sLanguageFile = AGPVars.doublequote(sFile, 0); // remove double quote
+                    if (!Project.Language.Load(AGPVars.LanguageFolder + @"\" + sLanguageFile))
                     { // load language file
                         // The No default means that if the default file can't be loaded either, no
                         // question is asked and generation stops.
@@ -322,13 +322,13 @@ namespace EW
                         if (Project.Language.Load(AGPVars.LanguageFolder + @"\" + sLanguageDefault))
                         {
                             if (Project.MultiLanguage)  // Multi lang proj
-                                nRes = MessageBox.Show("Load language file '" + sFile1 + "' failed. Do you want to use the default language file to continue generation? The multi-language setting will be reset.", AGPVars.ProductDispName, MessageBoxButtons.YesNo);
+                                nRes = MessageBox.Show("Load language file '" + sLanguageFile + "' failed. Do you want to use the default language file to continue generation? The multi-language setting will be reset.", AGPVars.ProductDispName, MessageBoxButtons.YesNo);
                             else
-                                nRes = MessageBox.Show("Load language file '" + sFile1 + "' failed. Do you want to use the default language file to continue generation?", AGPVars.ProductDispName, MessageBoxButtons.YesNo);
+                                nRes = MessageBox.Show("Load language file '" + sLanguageFile + "' failed. Do you want to use the default language file to continue generation?", AGPVars.ProductDispName, MessageBoxButtons.YesNo);
                         }
                         if (nRes != DialogResult.Yes)
                         {
-                            Project.ProjErr = AGPVars.ProductDispName + ": Error in loading the language file '" + sFile1 + "'. Generation aborted.";
+                            Project.ProjErr = AGPVars.ProductDispName + ": Error in loading the language file '" + sLanguageFile + "'. Generation aborted.";
                             AGPVars.STATUS.CloseStatus();
                             return 0;
                         }

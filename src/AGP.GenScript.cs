@@ -42,19 +42,19 @@ namespace EW
 			AGPVars.STATUS.SendMessage("Initializing generation...\r\n", false);
 			this.Project.Cancelled = false;
 			this.Project.ProjErr = "";
-			var bCGit = common.UseGitSource();
-			var tplfn = this.LoadTemplateDefault(this.Project.Template);
+			var bGit = common.UseGitSource();
+			var strTemplateFile = this.LoadTemplateDefault(this.Project.Template);
 
 			// *** Load template default parameter
-			var strFileName = common.GetFileNameWithoutExtension(tplfn);
+			var strTemplateKey = common.GetFileNameWithoutExtension(strTemplateFile);
 			if (this.Project.GenCache != null)
 				this.Project.GenCache = null;
 			// A new cache is created for every run and keyed on the template file name without its
 			// extension.
-			this.Project.GenCache = new AGPCache(strFileName);
+			this.Project.GenCache = new AGPCache(strTemplateKey);
 
 			// *** Get template folder
-			AGPVars.TemplateFolder = this.GetTemplateFolder(tplfn, "Script", false, true, !AGPVars.p_bKeep, bCGit);
+			AGPVars.TemplateFolder = this.GetTemplateFolder(strTemplateFile, "Script", false, true, !AGPVars.p_bKeep, bGit);
 			if (string.IsNullOrEmpty(AGPVars.TemplateFolder))
 			{
 				this.Project.ProjErr = "Get template folder failed. " + this.Project.ProjErr;
@@ -85,7 +85,7 @@ namespace EW
 					if (!string.IsNullOrEmpty(strTemplate))
 					{
 						string file_name = common.ProperFolderName(objExtension.Folder) + objExtension.Template;
-						if (bCGit)
+						if (bGit)
 							iStatus = 0;
 						else
 							iStatus = this.CheckCache("extension", ename, file_name);
@@ -229,7 +229,7 @@ namespace EW
 			{
 				// With p_bKeep off but a Git source and nothing reloaded, the cache is not
 				// deleted; the block is only entered to allow the extension and control updates.
-				if (reload_ex || reload_control || (!AGPVars.p_bKeep && !bCGit)) {
+				if (reload_ex || reload_control || (!AGPVars.p_bKeep && !bGit)) {
 
 					// Check cancel
 					if (AGPVars.STATUS.StatusIsCancelled()) return string.Empty;
@@ -258,7 +258,7 @@ namespace EW
 							{
 								bool file_exists = false;
 								string path_name = common.ProperFolderName(objExtension.Folder) + objExtension.Template;
-								if (bCGit)
+								if (bGit)
 								{
 									// A Git source keeps an extension as a folder named like the
 									// template file without its extension, so the check looks for
@@ -274,7 +274,7 @@ namespace EW
 								}
 								if (file_exists)
 								{
-									if (bCGit)
+									if (bGit)
 									{
 										this.WriteCache("extension", extensionName, path_name);
 									}

@@ -852,35 +852,35 @@ namespace EW
 
 		// Get random key
 		private string GetRandomKey() {
-			const int c48 = 48; // 0
-			const int c57 = 57; // 9
-			const int c65 = 65; // A
-			const int c90 = 90; // Z
-			const int c97 = 97; // a
-			const int c122 = 122; // z
-			const int c16 = 16; // length of key
+			const int cFirstDigit = 48; // 0
+			const int cLastDigit = 57; // 9
+			const int cFirstUpper = 65; // A
+			const int cLastUpper = 90; // Z
+			const int cFirstLower = 97; // a
+			const int cLastLower = 122; // z
+			const int cKeyLength = 16; // length of key
 
-			string strochKey = "";
+			string strKey = "";
 			int strKeyCntr = 0;
 			int intRandomInt = 0; 
-			RandomNumberGenerator x = RandomNumberGenerator.Create();
-			// Loops exactly c16 times because one character is appended per pass, giving a
+			RandomNumberGenerator rng = RandomNumberGenerator.Create();
+			// Loops exactly cKeyLength times because one character is appended per pass, giving a
 			// 16-character key.
-			while (strKeyCntr != c16) {
+			while (strKeyCntr != cKeyLength) {
 				// intType is an integer from 2 to 10: values 2..3 pick a digit, 4..6 an upper-case
 				// letter and 7..10 a lower-case letter, so each class gets roughly 2/9, 3/9 and
 				// 4/9 of the key's characters.
-				int intType = Convert.ToInt32(Math.Floor(9 * NextSecureDouble(x) + 2));
+				int intType = Convert.ToInt32(Math.Floor(9 * NextSecureDouble(rng) + 2));
 				if (intType <= 3)
-					intRandomInt = Convert.ToInt32(Math.Floor((c57 - c48 + 1) * NextSecureDouble(x) + c48));
+					intRandomInt = Convert.ToInt32(Math.Floor((cLastDigit - cFirstDigit + 1) * NextSecureDouble(rng) + cFirstDigit));
 				else if (intType <= 6)
-					intRandomInt = Convert.ToInt32(Math.Floor((c90 - c65 + 1) * NextSecureDouble(x) + c65));
+					intRandomInt = Convert.ToInt32(Math.Floor((cLastUpper - cFirstUpper + 1) * NextSecureDouble(rng) + cFirstUpper));
 				else
-					intRandomInt = Convert.ToInt32(Math.Floor((c122 - c97 + 1) * NextSecureDouble(x) + c97));
-				strochKey += Convert.ToChar(intRandomInt).ToString();
+					intRandomInt = Convert.ToInt32(Math.Floor((cLastLower - cFirstLower + 1) * NextSecureDouble(rng) + cFirstLower));
+				strKey += Convert.ToChar(intRandomInt).ToString();
 				strKeyCntr += 1;
 			}
-			return strochKey;
+			return strKey;
 		}
 
 		// Random double in [0, 1) from a cryptographic generator

@@ -376,35 +376,34 @@ namespace EW
             // become "_", and any other character becomes its hex code with no separator. For
             // example, "my-field" becomes my2Dfield and "1st" becomes _1st.
             string result = string.Empty;
-            string str2 = string.Empty;
-            string str3 = string.Empty;
-            string str1 = str;
+            string startChars = string.Empty;
+            string validChars = string.Empty;
+            string name = str;
             // An empty name is returned as is, without the prefix.
             if (str.Length == 0)
                 return str;
-            string c = string.Empty;
-            c = "_";
+            string underscore = "_";
             // Reserved words are prefixed with "_" repeatedly until the result is no longer a
             // keyword. This needs PROJ and its keyword list to be loaded.
-            while (PROJ.Keyword.IsKeyword(str1))
-                str1 = c + str1;
-            str2 = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
-            str3 = str2 + "0123456789 _";
-            for (int i = 0; i < str1.Length; i++)
+            while (PROJ.Keyword.IsKeyword(name))
+                name = underscore + name;
+            startChars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+            validChars = startChars + "0123456789 _";
+            for (int i = 0; i < name.Length; i++)
             {
-                char ch = str1[i];
+                char ch = name[i];
                 if (ch == '.' || ch == ' ')
                     result += "_";
-                else if (str3.IndexOf(ch) >= 0)
+                else if (validChars.IndexOf(ch) >= 0)
                     result += ch;
                 else
                     result += ((int)ch).ToString("X");
             }
-            str2 += c;
-            // The identifier must start with a letter or "_". Adding "_" to str2 lets an existing
-            // leading underscore pass. A leading digit or hex code gets one "_" prepended.
-            if (str2.IndexOf(result.Substring(0,1)) < 0)
-                result = c + result;
+            startChars += underscore;
+            // The identifier must start with a letter or "_". Adding "_" to startChars lets an
+            // existing leading underscore pass. A leading digit or hex code gets one "_" prepended.
+            if (startChars.IndexOf(result.Substring(0,1)) < 0)
+                result = underscore + result;
             return pfx + result;
         }
 

@@ -50,7 +50,7 @@ namespace EW
 
 		#endregion "Props"
 
-		#region "Querry"
+		#region "Query"
 
 		/// <summary>
 		/// True when any session includes a header or footer section, with type and value compared
@@ -75,7 +75,7 @@ namespace EW
 			}
 		}
 
-		#endregion "Querry"
+		#endregion "Query"
 
 		// LOAD
 		internal void Load(XmlNode node)
@@ -93,11 +93,11 @@ namespace EW
 			CtrlTagExt = common.GetNodeAtt(node, "tagext");
 			CtrlParm = common.GetNodeAtt(node, "parm");
 			string temp = common.GetNodeAtt(node, "space");
-			CtrlSpace = (temp.ToLowerInvariant() == "true" ? true : false);
+			CtrlSpace = (temp.ToLowerInvariant() == "true");
 			CtrlExt = common.GetNodeAtt(node, "extension");
 			CtrlAction = common.GetNodeAtt(node, "action");
 			temp = common.GetNodeAtt(node, "overwrite");
-			CtrlOverwrite = (temp.ToLowerInvariant() == "false" ? false : true);
+			CtrlOverwrite = (temp.ToLowerInvariant() != "false");
 			CtrlRemark = common.GetNodeAtt(node, "remark");
 			// Controls of type "setting" keep their raw folder and file values; others get
 			// placeholders replaced and leading slashes removed.

@@ -475,21 +475,21 @@ namespace EW {
 				string sTableName = String.Empty;
 				for (int iSyncList = 0; iSyncList < syncList.Count; iSyncList++) {
 					AGSyncItem sync = syncList.ElementAt(iSyncList);
-					string syncST = string.Empty;
-					string syncT = string.Empty;
+					string syncAction = string.Empty;
+					string syncTarget = string.Empty;
 					switch (sync.ItemAction) {
 						// Action labels are padded to seven characters so the columns line up, and
 						// unknown actions print asterisks.
-						case "A": syncST = "ADDED  "; break;
-						case "C": syncST = "CHANGED"; break;
-						case "D": syncST = "DELETED"; break;
-						default: syncST = "*******"; break;
+						case "A": syncAction = "ADDED  "; break;
+						case "C": syncAction = "CHANGED"; break;
+						case "D": syncAction = "DELETED"; break;
+						default: syncAction = "*******"; break;
 					}
 					switch (sync.ItemType.ToLowerInvariant()) {
-						case "field": syncT = sync.ItemTableName + "->" + sync.ItemFieldName; break;
-						default: syncT = sync.ItemTableName; break;
+						case "field": syncTarget = sync.ItemTableName + "->" + sync.ItemFieldName; break;
+						default: syncTarget = sync.ItemTableName; break;
 					}
-					msgLog = syncST + " : (" + sync.ItemType + ") " + syncT;
+					msgLog = syncAction + " : (" + sync.ItemType + ") " + syncTarget;
 					// Only changed items carry a message.
 					if (sync.ItemAction == "C") msgLog += " - " + sync.ItemMessage;
 					if (sTableName != sync.ItemTableName) {
@@ -576,17 +576,17 @@ namespace EW {
 			for (int iCnt = 1; iCnt <= Project.ControlList.Count(); iCnt++) {
 				AGControlItem item = Project.ControlList.Item(iCnt);
 				if (item.ItemGen) {
-					foreach (AGPControl ictrl in Project.Controls) {
-						if (ictrl.CtrlID == item.ItemId && CheckCond(ictrl.CtrlCond, null)) iGenCnt++;
+					foreach (AGPControl ctrl in Project.Controls) {
+						if (ctrl.CtrlID == item.ItemId && CheckCond(ctrl.CtrlCond, null)) iGenCnt++;
 					}
 				}
 			}
-			foreach (AGPTable iTbl in Project.DB._Tables) {
-				for (int iCnt = 1; iCnt <= iTbl.ControlList.Count(); iCnt++) {
-					AGControlItem item = iTbl.ControlList.Item(iCnt);
+			foreach (AGPTable tbl in Project.DB._Tables) {
+				for (int iCnt = 1; iCnt <= tbl.ControlList.Count(); iCnt++) {
+					AGControlItem item = tbl.ControlList.Item(iCnt);
 					if (item.ItemGen) {
-						foreach (AGPControl ictrl in Project.Controls) {
-							if (ictrl.CtrlID == item.ItemId && CheckCond(ictrl.CtrlCond, null)) iGenCnt++;
+						foreach (AGPControl ctrl in Project.Controls) {
+							if (ctrl.CtrlID == item.ItemId && CheckCond(ctrl.CtrlCond, null)) iGenCnt++;
 						}
 					}
 				}
@@ -595,10 +595,10 @@ namespace EW {
 		}
 		private void ClearGenerateList() {
 			Project.ControlList.Clear();
-			foreach (AGPTable iTbl in Project.DB._Tables) {
-				iTbl.ControlList.Clear();
-				foreach (AGPChart iChart in iTbl._Charts) {
-					iChart.ControlList.Clear();
+			foreach (AGPTable tbl in Project.DB._Tables) {
+				tbl.ControlList.Clear();
+				foreach (AGPChart cht in tbl._Charts) {
+					cht.ControlList.Clear();
 				}
 			}
 		}

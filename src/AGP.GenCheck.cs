@@ -159,7 +159,7 @@ namespace EW
                     string sSourceExtFile = common.ProperFolderName(ext.Folder) + ext.XmlFile;
                     try
                     {
-                        var objXml = new System.Xml.XmlDocument();
+                        var objXml = new XmlDocument();
                         objXml.Load(sSourceExtFile);
                         var objElem = objXml.DocumentElement;
                         var objNodeFile = objElem.SelectSingleNode("//file");
@@ -234,7 +234,7 @@ namespace EW
                     if (!ext.IsViewTemplate) {
                         string sSourceExtFile = common.ProperFolderName(ext.Folder) + ext.XmlFile;
                         try {
-                            var objXml = new System.Xml.XmlDocument();
+                            var objXml = new XmlDocument();
                             objXml.Load(sSourceExtFile);
                             string sExtType = common.GetNodeAtt(objXml.DocumentElement, "type");
                             // Only one enabled extension per type is allowed. The first one in
@@ -636,7 +636,7 @@ namespace EW
         private void BackupProject(string projFile, string backupFolder, int maxCount)
         {
             try {
-                if(System.IO.File.Exists(projFile)) {
+                if(File.Exists(projFile)) {
                     string statusMsg = "Back up project " + common.GetFileName(projFile);
                     AGPVars.STATUS.ShowStatus2(lhWnd, statusMsg);   // statusbar message
                     AGPVars.STATUS.DispStatus("Please wait...");
@@ -648,7 +648,7 @@ namespace EW
                     // This finds the first free backup index. For example, with (1) and (2)
                     // present, the loop stops at 3, which the next line turns back into 2, the
                     // highest existing index.
-                    while(System.IO.File.Exists(fileName)) {
+                    while(File.Exists(fileName)) {
                         index++;
                         fileName = common.ProperFolderName(backupFolder) + BackupFileName(projFileName, projFileExt, index);
                     }
@@ -660,17 +660,17 @@ namespace EW
                     for(int i = index; i > 0; i--) {
                         fileName = common.ProperFolderName(backupFolder) + BackupFileName(projFileName, projFileExt, i);
                         if(i >= maxCount) {
-                            if(System.IO.File.Exists(fileName))
-                                System.IO.File.Delete(fileName);
+                            if(File.Exists(fileName))
+                                File.Delete(fileName);
                         }
                         else {
                             string toFileName = common.ProperFolderName(backupFolder) + BackupFileName(projFileName, projFileExt, i+1);
-                            if(System.IO.File.Exists(fileName))
-                                System.IO.File.Copy(fileName, toFileName, true);
+                            if(File.Exists(fileName))
+                                File.Copy(fileName, toFileName, true);
                         }
                     }
                     fileName = common.ProperFolderName(backupFolder) + BackupFileName(projFileName, projFileExt, 1);
-                    System.IO.File.Copy(projFile, fileName, true);
+                    File.Copy(projFile, fileName, true);
                     AGPVars.STATUS.CloseStatus();
                 }
             }
@@ -693,12 +693,12 @@ namespace EW
             String []arrFile;
             // Only the top level of the folder is searched. The names in ExceptionList are bare
             // file names, compared without the folder.
-            arrFile = System.IO.Directory.GetFiles(Folder, "*." + Ext);
+            arrFile = Directory.GetFiles(Folder, "*." + Ext);
             foreach(string f in arrFile)
             {
                 string sFile = common.GetFileName(f);
                 if (!ExceptionList.Contains(sFile))
-                    System.IO.File.Delete(f);
+                    File.Delete(f);
             }
         }
 

@@ -164,13 +164,13 @@ namespace EW
             {
                 // Created on first read. Assigning null makes the next read build a fresh
                 // instance.
-                if (EW.AGPVars._STATUS == null)
+                if (_STATUS == null)
                 {
-                    EW.AGPVars._STATUS = new AGPStatus();
+                    _STATUS = new AGPStatus();
                 }
-                return EW.AGPVars._STATUS;
+                return _STATUS;
             }
-            set { EW.AGPVars._STATUS = value; }
+            set { _STATUS = value; }
         }
 
         /// <summary>
@@ -202,13 +202,13 @@ namespace EW
             {
                 // Created on first read. Assigning null makes the next read build a fresh
                 // instance.
-                if (EW.AGPVars._m_Extensions == null)
+                if (_m_Extensions == null)
                 {
-                    EW.AGPVars._m_Extensions = new AGPExtensions();
+                    _m_Extensions = new AGPExtensions();
                 }
-                return EW.AGPVars._m_Extensions;
+                return _m_Extensions;
             }
-            set { EW.AGPVars._m_Extensions = value; }
+            set { _m_Extensions = value; }
         }
 
         // Menu
@@ -218,13 +218,13 @@ namespace EW
             {
                 // Created on first read. Assigning null makes the next read build a fresh
                 // instance.
-                if (EW.AGPVars._m_MenuList == null)
+                if (_m_MenuList == null)
                 {
-                    EW.AGPVars._m_MenuList = new AGPMenus();
+                    _m_MenuList = new AGPMenus();
                 }
-                return EW.AGPVars._m_MenuList;
+                return _m_MenuList;
             }
-            set { EW.AGPVars._m_MenuList = value; }
+            set { _m_MenuList = value; }
         }
 
         // Custom scripts
@@ -234,13 +234,13 @@ namespace EW
             {
                 // Created on first read. Assigning null makes the next read build a fresh
                 // instance.
-                if (EW.AGPVars._m_CustomScripts == null)
+                if (_m_CustomScripts == null)
                 {
-                    EW.AGPVars._m_CustomScripts = new AGPCustomScripts();
+                    _m_CustomScripts = new AGPCustomScripts();
                 }
-                return EW.AGPVars._m_CustomScripts;
+                return _m_CustomScripts;
             }
-            set { EW.AGPVars._m_CustomScripts = value; }
+            set { _m_CustomScripts = value; }
         }
 
         /// <summary>
